@@ -15,7 +15,7 @@ namespace Fenvodor.Apim;
 /// <param name="Signer">Mints the assertions.</param>
 /// <param name="ClientAssertion">Whether the assertion authenticates the client.</param>
 public sealed record AssertionGrant(
-    System.Uri Endpoint, string Leading, string AssertionField, string Trailing, AssertionSigner Signer, bool ClientAssertion) : TokenGrant(Endpoint)
+    System.Uri Endpoint, string Leading, string AssertionField, string Trailing, AssertionSigner Signer, bool ClientAssertion) : TokenGrant(Endpoint, null)
 {
     /// <inheritdoc/>
     public override string Name => ClientAssertion ? "client credentials" : "JWT bearer";

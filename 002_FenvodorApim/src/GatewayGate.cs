@@ -80,6 +80,7 @@ public sealed class GatewayGate
         }
 
         var call = GatewayCall.Of(context);
+        call.Entrance = connection?.Entrance;
         // Recorded before any refusal, so a refused call still names its gateway.
         call.Gateway = hosted.Table.Gateway;
         call.GatewayUid = hosted.GatewayUid;
@@ -132,8 +133,9 @@ public sealed class GatewayGate
     /// </summary>
     /// <param name="context">The exchange.</param>
     /// <param name="target">The API and version the call was matched to.</param>
+    /// <param name="settling">Re-judges an open call: rules that count are skipped and nothing is written.</param>
     /// <returns>True when every rule admits the call; otherwise the refusal is written to the response.</returns>
-    public async ValueTask<bool> AdmitsVersionAsync(HttpContext context, ServedApi target)
+    public async ValueTask<bool> AdmitsVersionAsync(HttpContext context, ServedApi target, bool settling = false)
     {
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(target);
@@ -144,11 +146,14 @@ public sealed class GatewayGate
             return true;
         }
 
-        foreach (var rule in _rules)
+        foreach (var rule in _rules.Where(rule => !settling || !rule.Counts))
         {
             if (await rule.JudgeVersionAsync(context, target, narrowed) is { } refusal)
             {
-                Refuse(context, refusal);
+                if (!settling)
+                {
+                    Refuse(context, refusal);
+                }
 
                 return false;
             }

@@ -106,7 +106,7 @@ public sealed class OidcTokenValidator : IDisposable
         // serving table as a JWK Set, mapped once per table. A `kid` the set does not hold falls through to the
         // issuer's document: it can be a rotation the pushed set simply has not caught up to, and a forged `kid`
         // earns no more than the signature check that follows.
-        var keys = PlatformKeysOf(table, parsed.Kid);
+        IList<SecurityKey> keys = PlatformKeysOf(table, parsed.Kid);
         // Also true when the token has no kid, since PlatformKeysOf returns nothing then.
         var fromIssuer = keys.Count == 0;
 

@@ -9,4 +9,4 @@ namespace Fenvodor.Apim;
 /// <param name="Source">The address and port the proxy saw the caller at.</param>
 /// <param name="Destination">The address and port the proxy accepted the caller at.</param>
 /// <param name="Length">The number of bytes the header occupied at the front of the connection.</param>
-public sealed record ProxyHeader(System.Net.IPEndPoint Source, System.Net.IPEndPoint Destination, int Length);
+public sealed record ProxyHeader(System.Net.IPEndPoint? Source, System.Net.IPEndPoint? Destination, int Length);

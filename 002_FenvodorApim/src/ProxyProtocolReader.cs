@@ -9,12 +9,6 @@ using Microsoft.AspNetCore.Connections;
 
 namespace Fenvodor.Apim;
 
-/// <summary>
-/// The address a PROXY protocol header says a connection came from. The length is where the
-/// HTTP of that connection begins.
-/// </summary>
-public sealed record ProxyHeader(IPEndPoint? ClientEndPoint, IPEndPoint? ServerEndPoint, int Length);
-
 public enum ProxyHeaderStatus
 {
     Read,

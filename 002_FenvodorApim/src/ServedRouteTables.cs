@@ -357,7 +357,7 @@ public sealed class ServedRouteTables
             _ready = false;
         }
 
-        Publish();
+        Swap(received: false, withdrawn: true);
     }
 
     /// <summary>
@@ -372,7 +372,7 @@ public sealed class ServedRouteTables
             _ready = false;
         }
 
-        Publish();
+        Swap(received: false, withdrawn: true);
     }
 
     /// <summary>Marks the platform's word received and publishes, so an empty table serves as empty.</summary>
@@ -384,7 +384,7 @@ public sealed class ServedRouteTables
     /// </summary>
     public void Publish() => Swap(received: false);
 
-    void Swap(bool received)
+    void Swap(bool received, bool withdrawn = false)
     {
         using (_swap.EnterScope())
         {
@@ -408,8 +408,8 @@ public sealed class ServedRouteTables
             Volatile.Write(ref _served, serving.SelectMany(table => table.Apis.SelectMany(api =>
                 api.Versions.Select(v => new ServedApi(table, api, v)))).ToArray());
             // An empty snapshot becomes ready only when the platform's word was received. A plain
-            // Publish with no tables leaves Ready as it was.
-            _ready = _ready || received || tables.Count > 0;
+            // Publish with no tables leaves Ready as it was, and a withdrawal's tables never set it.
+            _ready = _ready || received || (!withdrawn && tables.Count > 0);
 
             // Updated inside the lock, so two concurrent publishes reach YARP in the same order as
             // the fields above.

@@ -273,7 +273,7 @@ public sealed class SiteCertificateOrders
         // Certificates are ordered only when some entrance serves HTTPS. Without one, nothing is
         // wanted and everything held is dropped below. Hostnames are grouped in lowercase, keeping
         // the latest renewal request any table made.
-        var wanted = _options.Value.Entrances.Any(entrance =>
+        var wanted = (_options.Value.Entrances ?? []).Any(entrance =>
                          entrance.Url.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
                          ? _served.Tables.Values.SelectMany(table => table.Certificates ?? [])
                              .Where(hostname => hostname.Fingerprint is null && Orderable(hostname.Hostname))
@@ -602,7 +602,7 @@ public sealed class SiteCertificateOrders
                 cancellationToken);
             if (answered.Reply is { Key: not null, Url: not null } reply)
             {
-                return SaveAccount(new SiteAccountFile(authority.Name, reply.Key, reply.Url));
+                return SaveAccount(new SiteAccountFile(authority.Name, authority.Directory, reply.Key, reply.Url));
             }
 
             // A refusal stops the order. An unreachable platform falls through to registering a
@@ -614,13 +614,12 @@ public sealed class SiteCertificateOrders
         }
 
         using var http = Client(authority);
-        // A client without an account key reads the directory, so agreement to the terms is sent
-        // only when the authority has terms.
-        var directory = await new AcmeClient(http, new Uri(authority.Directory)).DirectoryAsync(cancellationToken);
-        using var key = ECDsa.Create();
-        using var client = new AcmeClient(http, new Uri(authority.Directory), key);
-        var url = await client.RegisterAsync(directory.TermsOfServiceAgreed is not null, cancellationToken);
-        return SaveAccount(new SiteAccountFile(authority.Name,
+        // The account key is P-256, the only curve the ACME signing uses; registering agrees to
+        // the authority's terms.
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var client = new AcmeClient(http, new Uri(authority.Directory), key, null);
+        var url = await client.NewAccountAsync(null, null, false, cancellationToken);
+        return SaveAccount(new SiteAccountFile(authority.Name, authority.Directory,
             key.ExportPkcs8PrivateKeyPem() + "\n", url));
     }
 

@@ -107,34 +107,22 @@ internal sealed class SplitterConnection
         try
         {
             // Only a connection from one of the entrance's addresses may say who it's from.
+            IPEndPoint? source = null, destination = null;
             if (Address(peer) is { } from && _proxyFrom.Contains(from))
             {
-                var header = await ProxyProtocol.ReadAsync(connection.Transport.Input, default, token);
-
-                if (header is not null)
-                {
-                    return new ConnectionStart(header.Caller, header.Destination, Acme: false);
-                }
+                var header = await ProxyProtocolReader.ReadAsync(connection.Transport.Input, token);
+                source = header?.Source;
+                destination = header?.Destination;
             }
 
-            // A connection without the entrance's header may be let-encrypt's check, which goes
-            // to the responder.
-            var hello = await ClientHello.ReadAsync(connection.Transport.Input, default, token);
-            var acme = hello?.Path == ProxyPath.Acme
-                || (hello is not null && hello.Method == "GET/1.0+ACME-TLS/1");
+            // A hello asking for acme-tls/1 is let-encrypt's check, which goes to the responder.
+            // The hello is only peeked, so every byte still goes on.
+            var hello = await ClientHelloReader.PeekAsync(connection.Transport.Input, token);
+            var acme = hello?.Protocols.Contains(EntranceConnection.AcmeTls.ToString()) == true;
 
-            if (hello is null || acme || hello.Path == ProxyPath.Direct)
-            {
-                // When no request was read, Caller is null, so PassOnAsync writes no header ahead
-                // of the bytes it sends on.
-                return new ConnectionStart(hello?.Caller, connection.LocalEndPoint as IPEndPoint, acme);
-            }
-
-            return new ConnectionStart(hello.Caller, null, false);
-        }
-        catch (Exception e) when (e is ProxyProtocolStreamException or ClientHelloStreamException)
-        {
-            // A header or request that can't be read ends only this connection.
+            // Without a header, Caller is null, so PassOnAsync writes no header ahead of the bytes
+            // it sends on.
+            return new ConnectionStart(source, destination, acme);
         }
         catch (OperationCanceledException) when (!timeout.IsCancellationRequested)
         {
@@ -144,7 +132,7 @@ internal sealed class SplitterConnection
             // Reached only when the timer fired. A close from the other side is caught by the
             // filtered clause above, which has to stay ahead of this one.
             _refusals.Closed(Address(peer), $"Nothing came over the connection in the {ReadTimeout:g} given "
-                + "for it. Something is connecting without passing the entrance along.");
+                + "for it. Something is connecting without passing the entrance along.", LogLevel.Warning);
         }
 
         return null;

@@ -56,7 +56,7 @@ public sealed class SubscriptionFilter(
             // The request reaches the API carrying no generated credential of the gateway's own.
             GatewayCredentials.RemoveFrom(
                 context.Request, match.Subscription,
-                forwardAuthorization: ApiVersionSpec.Forwards(route.Metadata, "fenvodor-forward-authorization"));
+                forwardsAuthorization: ApiVersionSpec.Forwards(route.Metadata, "fenvodor-forward-authorization"));
 
             await ForwardAsync(context, next, routeId, match, presented);
         }
@@ -318,7 +318,10 @@ public sealed class SubscriptionFilter(
             // The served table can change under a still-open request.
             if (target is null)
             {
-                context.Response.StatusCode = StatusCodes.Status404NotFound;
+                if (!context.Response.HasStarted)
+                {
+                    context.Response.StatusCode = StatusCodes.Status404NotFound;
+                }
 
                 context.Abort();
 

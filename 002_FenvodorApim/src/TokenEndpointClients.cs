@@ -34,7 +34,7 @@ internal sealed class TokenEndpointClients(IHttpClientFactory clients, TimeProvi
 
             if (!_byFingerprint.TryGetValue(tls.Fingerprint, out var entry))
             {
-                var handler = guard.Guarded(tls.TokenHandler(), "the token endpoint of an API version");
+                var handler = guard.Guarded(tls.TokenHandler(), "the token endpoint of an API version", null);
 
                 // The client owns the guarded handler and disposes it along with itself when
                 // evicted.

@@ -10,7 +10,7 @@ namespace Fenvodor.Apim;
 /// the credential used to authenticate to the issuer that is receiving the request.
 /// Tls applies to the calls made to that issuer.
 /// </summary>
-public abstract record TokenGrant(System.Uri Endpoint, string Basic)
+public abstract record TokenGrant(System.Uri Endpoint, string? Basic)
 {
     /// <summary>
     /// Tls is an init property outside the positional parameters, and it still takes part in the

@@ -51,7 +51,7 @@ public sealed class UpstreamGuard
     /// calling an API hosted on the same machine is a deployment shape the product is
     /// used in rather than a mistake the guard is there to stop.
     /// </param>
-    public HttpMessageHandler Guarded(SocketsHttpHandler handler, string client, string[] upstreamNetworks, bool refuseLoopback = false)
+    public HttpMessageHandler Guarded(SocketsHttpHandler handler, string client, string[]? upstreamNetworks, bool refuseLoopback = false)
     {
         ArgumentNullException.ThrowIfNull(handler);
         ArgumentNullException.ThrowIfNull(client);

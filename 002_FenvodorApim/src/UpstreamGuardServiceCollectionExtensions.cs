@@ -36,13 +36,25 @@ public static class UpstreamGuardServiceCollectionExtensions
     /// <summary>
     /// An `HttpClient` whose every connection attempt is checked by the upstream guard.
     /// </summary>
-    public static IHttpClientBuilder AddGuardedHttpClient(this IServiceCollection services, string name, string client, bool refuseLoopback = false)
+    public static IHttpClientBuilder AddGuardedHttpClient(this IServiceCollection services, string name, string client, bool refuseLoopback = false, bool oidc = false)
     {
         services.AddUpstreamGuard();
 
         // Each primary handler gets its own SocketsHttpHandler. With no upstream networks, only
         // the platform and fixed refusals apply.
-        return services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(provider
+        var builder = services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(provider
             => provider.GetRequiredService<UpstreamGuard>().Guarded(new SocketsHttpHandler(), client, null, refuseLoopback: refuseLoopback));
+
+        // An OpenID Connect issuer's client takes its timeout from the oidc.httpTimeoutSeconds knob, when set.
+        return oidc ? builder.ConfigureHttpClient((provider, http) =>
+        {
+            if (provider.GetRequiredService<IConfiguration>().GetValue<int?>(OidcHttpTimeoutSeconds) is int seconds and > 0)
+            {
+                http.Timeout = TimeSpan.FromSeconds(seconds);
+            }
+        }) : builder;
     }
+
+    /// <summary>The setting of the OpenID Connect issuers' client timeout, in seconds.</summary>
+    public const string OidcHttpTimeoutSeconds = "Fenvodor:Apim:Oidc:HttpTimeoutSeconds";
 }
