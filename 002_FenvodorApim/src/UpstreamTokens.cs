@@ -117,7 +117,7 @@ public sealed class UpstreamTokens
         // For example, expires_in 3600 gives a renewal time 3,570 seconds from now. A missing or
         // non-integer expires_in, or one of 30 seconds or less, makes the token due at once, so
         // every later request fetches again.
-        var renew = root.TryGetProperty("expires_in", out var lifetime) && lifetime.TryGetInt64(out var seconds)
+        var renew = root.TryGetProperty("expires_in", out var lifetime) && lifetime.ValueKind == JsonValueKind.Number && lifetime.TryGetInt64(out var seconds)
             ? now + TimeSpan.FromSeconds(seconds) - s_renewBefore
             : now;
 
