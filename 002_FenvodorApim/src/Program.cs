@@ -116,6 +116,7 @@ public static class Program
         builder.Services.AddSubscriptions();
         builder.Services.AddSubscriptionLimits(onSite);
         builder.Services.AddWebhooks();
+        builder.Services.AddRequestTimeouts();
 
         if (OperatingSystem.IsWindows())
         {
@@ -137,6 +138,8 @@ public static class Program
 
         app.UseEntranceStep();
         app.UseGatewayGate();
+        // A route's timeout needs this after routing: without it YARP refuses the route's calls with 500.
+        app.UseRequestTimeouts();
 
         app.MapGet("/healthz", HealthPaths.Ok);
 

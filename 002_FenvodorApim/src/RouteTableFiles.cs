@@ -112,7 +112,7 @@ public sealed class RouteTableFiles
     /// <summary>Deletes the gateway's saved table, if there is one.</summary>
     public void Delete(string gatewayUid)
     {
-        if (!IsFileName(gatewayUid))
+        if (!IsFileName(gatewayUid) || !Directory.Exists(TableDirectory))
         {
             return;
         }
