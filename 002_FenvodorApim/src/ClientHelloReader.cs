@@ -142,8 +142,9 @@ public static class ClientHelloReader
             input.AdvanceTo(buffer.Start, buffer.End);
         }
 
-        // A failed read consumes nothing either; the caller closes the connection.
-        input.AdvanceTo(buffer.Start, buffer.End);
+        // A failed read consumes and examines nothing either, so a caller that passes the bytes on
+        // reads them at once.
+        input.AdvanceTo(buffer.Start);
         return null;
     }
 
