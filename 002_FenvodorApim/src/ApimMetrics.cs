@@ -214,10 +214,7 @@ public sealed class ApimMetrics
 
     private IEnumerable<Measurement<int>> ServedVersions() => _tables.ServedVersions.Select(served =>
     {
-        var tags = ApiTags(served);
-        tags.Add("fenvodor.gateway.name", served.Table.Gateway);
-        tags.Add("fenvodor.gateway.uid", served.Table.GatewayUid);
-        return new Measurement<int>(1, tags);
+        return new Measurement<int>(1, ApiTags(served));
     });
 
     private static TagList OutcomeTags(ServedApi target, string outcome, string? route)
@@ -234,12 +231,14 @@ public sealed class ApimMetrics
     }
 
     /// <summary>
-    /// The base tags every API measurement shares; OutcomeTags and the gateway tags of
-    /// ServedVersions are added on top of a copy.
+    /// The base tags every API measurement shares, its gateway's among them; OutcomeTags are
+    /// added on top of a copy.
     /// </summary>
     private static TagList ApiTags(ServedApi target) => new()
     {
         { "deployment.environment.name", target.Table.Environment },
+        { "fenvodor.gateway.name", target.Table.Gateway },
+        { "fenvodor.gateway.uid", target.Table.GatewayUid },
         { "fenvodor.environment.uid", target.Table.EnvironmentUid },
         { "fenvodor.project.name", target.Api.Project },
         { "fenvodor.project.uid", target.Api.ProjectUid },

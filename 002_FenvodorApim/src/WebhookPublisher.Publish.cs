@@ -15,8 +15,8 @@ public sealed partial class WebhookPublisher
 
     /// <summary>
     /// Publishes an admitted webhook request to its channel under a fresh receipt, and answers 202
-    /// once the channel confirms storing it. A request whose body and headers do not fit one message
-    /// gets 413; one the channel does not confirm gets 503.
+    /// once the channel confirms storing it, or once it is sent to a pass-through channel. A request
+    /// whose body and headers do not fit one message gets 413; one the channel does not confirm gets 503.
     /// </summary>
     public async Task PublishAsync(HttpContext context)
     {
@@ -54,13 +54,22 @@ public sealed partial class WebhookPublisher
         var started = Stopwatch.GetTimestamp();
         try
         {
-            var ack = await _js.PublishAsync(
-                WebhookMessage.SubjectOf(target),
-                body,
-                serializer: NatsRawSerializer<byte[]>.Default,
-                headers: headers,
-                cancellationToken: context.RequestAborted);
-            ack.EnsureSuccess();
+            if (target.Version.ChannelPassThrough)
+            {
+                // No stream captures a pass-through channel's fan subject, so the message is only sent.
+                await _connection.PublishAsync(WebhookMessage.SubjectOf(target), body, headers,
+                    serializer: NatsRawSerializer<byte[]>.Default, cancellationToken: context.RequestAborted);
+            }
+            else
+            {
+                var ack = await _js.PublishAsync(
+                    WebhookMessage.SubjectOf(target),
+                    body,
+                    serializer: NatsRawSerializer<byte[]>.Default,
+                    headers: headers,
+                    cancellationToken: context.RequestAborted);
+                ack.EnsureSuccess();
+            }
         }
         catch (Exception failure) when (failure is NatsException or TimeoutException
             || (failure is OperationCanceledException && !context.RequestAborted.IsCancellationRequested))
@@ -69,7 +78,8 @@ public sealed partial class WebhookPublisher
             return;
         }
 
-        GatewayCall.Of(context).AddUpstreamTime(Stopwatch.GetElapsedTime(started), GatewayCall.UpstreamStored);
+        GatewayCall.Of(context).AddUpstreamTime(Stopwatch.GetElapsedTime(started),
+            target.Version.ChannelPassThrough ? GatewayCall.UpstreamSent : GatewayCall.UpstreamStored);
         context.Response.StatusCode = StatusCodes.Status202Accepted;
     }
 }
