@@ -305,7 +305,7 @@ public sealed class SiteCertificateOrders
                 _logger.LogWarning("The gateway asks again from {Next:HH:mm} UTC. {Text}", now + s_retry,
                     ex.Message);
             }
-            catch (Exception ex) when (ex is WireException or ApimTrustException
+            catch (Exception ex) when (ex is AcmeException or WireException or ApimTrustException
                                            or HttpRequestException or InvalidOperationException)
             {
                 var now = _time.GetUtcNow();

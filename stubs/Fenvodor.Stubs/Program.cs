@@ -9,6 +9,7 @@ return args.FirstOrDefault() switch
     "oidc" => await OidcStub.RunAsync(args[1..]),
     "token" => await TokenStub.RunAsync(args[1..]),
     "ingest" => await IngestStub.RunAsync(args[1..]),
+    "platform" => await PlatformStub.RunAsync(args[1..]),
     _ => Usage(),
 };
 
@@ -22,6 +23,7 @@ static int Usage()
         fenvodor-stubs oidc --port N --cert-dir D
         fenvodor-stubs token --port N --client-id X --client-secret Y [--public-key file.pem]
         fenvodor-stubs ingest --port N --token T [--out file]
+        fenvodor-stubs platform --enrolment E --tables DIR [--nats URL] [--directory URL] [--authority-trust pem]... [--refuse [part]] [--silent [part]]
         """);
     return 2;
 }

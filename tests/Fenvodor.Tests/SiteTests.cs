@@ -1,0 +1,253 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Fenvodor.Apim;
+using Fenvodor.Contracts.Wire;
+using Microsoft.Extensions.DependencyInjection;
+using NATS.Client.Core;
+using Xunit;
+
+namespace Fenvodor.Tests;
+
+/// <summary>
+/// A site gateway, enrolled under a fresh enrolment, syncs with an in-test platform over its link, serves its saved
+/// tables without it, and orders its own certificates from the local pebble.
+/// </summary>
+public sealed class SiteTests
+{
+    private static readonly HttpClient s_pebble = new(new HttpClientHandler
+    {
+        ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
+    });
+
+    /// <summary>The platform's side of the link: each subject part answered by its function, a null answer refused.</summary>
+    private sealed class Platform : IAsyncDisposable
+    {
+        private readonly NatsConnection _nats = new(new NatsOpts { Url = Hub.Nats });
+        private readonly CancellationTokenSource _stop = new();
+        private readonly List<Task> _answering = [];
+
+        public static async Task<Platform> StartAsync(string enrolment, Dictionary<string, Func<JsonElement, Task<object?>>> parts)
+        {
+            var platform = new Platform();
+            foreach (var (part, answer) in parts)
+            {
+                var asks = await platform._nats.SubscribeCoreAsync($"fenvodor.site.{enrolment}.{part}", serializer: NatsRawSerializer<byte[]>.Default);
+                platform._answering.Add(Task.Run(async () =>
+                {
+                    await foreach (var ask in asks.Msgs.ReadAllAsync(platform._stop.Token))
+                    {
+                        var reply = await answer(JsonDocument.Parse(ask.Data).RootElement);
+                        await ask.ReplyAsync(reply is null ? [] : JsonSerializer.SerializeToUtf8Bytes(reply, JsonSerializerOptions.Web),
+                            reply is null ? new NatsHeaders { ["Fenvodor-Code"] = "refused" } : null, serializer: NatsRawSerializer<byte[]>.Default);
+                    }
+                }));
+            }
+
+            return platform;
+        }
+
+        /// <summary>Takes the link down: nothing answers the site any longer.</summary>
+        public async ValueTask DisposeAsync()
+        {
+            _stop.Cancel();
+            await Task.WhenAll(_answering).ContinueWith(_ => { });
+            await _nats.DisposeAsync();
+        }
+    }
+
+    private static string Id() => Guid.NewGuid().ToString("N")[..8];
+
+    private static string[] Site(string enrolment, params string[] settings) =>
+        [$"Fenvodor:Apim:Enrolment={enrolment}", "Fenvodor:Apim:EnrolmentName=site-a", .. settings];
+
+    private static JsonObject SiteTable(string id, string upstream)
+    {
+        var table = Hub.Table("site-" + id, $"shop.{id}.site.test", upstream);
+        table["servedBy"] = "site";
+        return table;
+    }
+
+    private static Func<JsonElement, Task<object?>> Tables(JsonObject table) =>
+        _ => Task.FromResult<object?>(new { tables = new[] { table } });
+
+    /// <summary>A gateway with an https entrance on <paramref name="port"/>, whose platform names pebble for the table's one hostname.</summary>
+    private static async Task<(Platform Platform, GatewayHost Gateway)> OrderingAsync(string id, string hostname, int port)
+    {
+        var table = SiteTable(id, "http://127.0.0.1:9/");
+        table["hostnames"] = new JsonArray(hostname);
+        table["certificates"] = new JsonArray(new JsonObject { ["hostname"] = hostname });
+        var pebble = new SiteAuthority("pebble", "https://127.0.0.1:14000/dir",
+            [File.ReadAllText("/tmp/pebble/cert.pem"), await s_pebble.GetStringAsync("https://127.0.0.1:15000/roots/0")]);
+        // The account subject goes unanswered, so the gateway registers its own account.
+        var platform = await Platform.StartAsync("e-" + id, new()
+        {
+            ["tables"] = Tables(table),
+            ["certificate.order"] = _ => Task.FromResult<object?>(new GatewayCertificateOrderReply { OrderAt = pebble }),
+            ["dns01.present"] = ask => TxtAsync("set-txt", ask),
+            ["dns01.cleanup"] = ask => TxtAsync("clear-txt", ask),
+        });
+        var gateway = await GatewayHost.StartAsync(Site("e-" + id, "Fenvodor:Apim:Entrances:0:Name=public", $"Fenvodor:Apim:Entrances:0:Url=https://127.0.0.1:{port}"));
+        return (platform, gateway);
+    }
+
+    /// <summary>The platform's dns-01 record, written through pebble-challtestsrv.</summary>
+    private static async Task<object?> TxtAsync(string action, JsonElement ask)
+    {
+        using var response = await s_pebble.PostAsJsonAsync($"http://127.0.0.1:8055/{action}",
+            new { host = $"_acme-challenge.{ask.GetProperty("hostname").GetString()}.", value = ask.GetProperty("value").GetString() });
+        return new GatewayDnsChallengeReply { Seen = response.IsSuccessStatusCode };
+    }
+
+    /// <summary>The certificate the entrance answers the name with, or null when the handshake is refused.</summary>
+    private static async Task<X509Certificate2?> HandshakeAsync(int port, string hostname)
+    {
+        X509Certificate2? served = null;
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, port);
+        await using var tls = new SslStream(tcp.GetStream(), false, (_, certificate, _, _) =>
+        {
+            served = certificate is null ? null : X509CertificateLoader.LoadCertificate(certificate.GetRawCertData());
+            return true;
+        });
+
+        try
+        {
+            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = hostname });
+            return served;
+        }
+        catch (Exception exception) when (exception is IOException or AuthenticationException)
+        {
+            return null;
+        }
+    }
+
+    [Fact]
+    public async Task TablesFromThePlatformAreServedAndSaved()
+    {
+        var id = Id();
+        await using var upstream = await EchoUpstream.StartAsync();
+        await using var platform = await Platform.StartAsync("e-" + id, new() { ["tables"] = Tables(SiteTable(id, upstream.Address)) });
+        await using var gateway = await GatewayHost.StartAsync(Site("e-" + id));
+
+        var response = await gateway.WaitForAsync($"shop.{id}.site.test", "/orders/v1/ping", HttpStatusCode.OK);
+
+        Assert.Equal("/ping", (await EchoUpstream.ReadAsync(response)).GetProperty("path").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await gateway.Client.GetAsync("/readyz")).StatusCode);
+        Assert.True(File.Exists(Path.Combine(gateway.Home, "routetables", $"routetable-site-{id}.json")));
+    }
+
+    [Fact]
+    public async Task SavedTablesAreServedWithoutTheLinkUntilTheirMaxAge()
+    {
+        var id = Id();
+        var hostname = $"shop.{id}.site.test";
+        await using var upstream = await EchoUpstream.StartAsync();
+        string home;
+        await using (var platform = await Platform.StartAsync("e-" + id, new() { ["tables"] = Tables(SiteTable(id, upstream.Address)) }))
+        await using (var online = await GatewayHost.StartAsync(Site("e-" + id)))
+        {
+            await online.WaitForAsync(hostname, "/orders/v1/ping", HttpStatusCode.OK);
+            home = online.Home;
+        }
+
+        // Restarted with the link down, the gateway serves the saved table until it is six seconds old.
+        await using var offline = await GatewayHost.StartAsync(Site("e-" + id, "Fenvodor:Apim:OfflineStart:MaxAge=00:00:06"),
+            builder => builder.Services.Configure<SiteGatewaySyncOptions>(options => options.Interval = TimeSpan.FromMilliseconds(300)), home);
+
+        Assert.Equal(HttpStatusCode.OK, (await offline.WaitForAsync(hostname, "/orders/v1/ping", HttpStatusCode.OK)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await offline.Client.GetAsync("/readyz")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await offline.WaitForAsync("127.0.0.1", "/readyz", HttpStatusCode.ServiceUnavailable)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await offline.WaitForAsync(hostname, "/orders/v1/ping", HttpStatusCode.NotFound)).StatusCode);
+    }
+
+    [Fact]
+    public async Task CertificateTheSiteOrdersFromPebbleIsServed()
+    {
+        var id = Id();
+        var hostname = $"tls.{id}.site.test";
+        var port = GatewayHost.FreePort();
+        var (platform, gateway) = await OrderingAsync(id, hostname, port);
+        await using (platform)
+        await using (gateway)
+        {
+            X509Certificate2? served = null;
+            for (var attempt = 0; attempt < 300 && served is null; attempt++)
+            {
+                await Task.Delay(100);
+                served = await HandshakeAsync(port, hostname);
+            }
+
+            Assert.NotNull(served);
+            Assert.StartsWith("CN=Pebble Intermediate CA", served.Issuer);
+            Assert.Equal(hostname, served.GetNameInfo(X509NameType.DnsName, false));
+        }
+    }
+
+    [Fact]
+    public async Task OrderTheAuthorityRefusesServesNothingAndIsTriedAgainLater()
+    {
+        var id = Id();
+        // pebble refuses a wildcard that isn't the leftmost label.
+        var hostname = $"bad.*.{id}.site.test";
+        var port = GatewayHost.FreePort();
+        var (platform, gateway) = await OrderingAsync(id, hostname, port);
+        await using (platform)
+        await using (gateway)
+        {
+            var file = Path.Combine(gateway.Home, "routetables");
+            JsonNode? held = null;
+            for (var attempt = 0; attempt < 300 && held?["state"]?.GetValue<string>() != "failing"; attempt++)
+            {
+                await Task.Delay(100);
+                held = Directory.Exists(file) && Directory.GetFiles(file, "sitecert-*.json") is [var saved] ? JsonNode.Parse(File.ReadAllText(saved)) : null;
+            }
+
+            Assert.Equal("failing", held?["state"]?.GetValue<string>());
+            Assert.Contains("wildcard", held!["sentence"]!.GetValue<string>());
+            Assert.True(held["nextAttempt"]!.GetValue<DateTimeOffset>() > DateTimeOffset.UtcNow);
+            Assert.False(gateway.App.Services.GetRequiredService<ServedCertificates>().Fingerprints.ContainsKey(hostname));
+        }
+    }
+
+    [Fact]
+    public async Task CountsThePlatformSharesRefuseTheNextCall()
+    {
+        var id = Id();
+        await using var upstream = await EchoUpstream.StartAsync();
+        var table = SiteTable(id, upstream.Address);
+        table["subscriptions"]![0]!["rateLimit"] = new JsonObject { ["permitLimit"] = 5, ["window"] = "00:01:00" };
+        var shared = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Another instance of the site has spent the whole limit.
+        await using var platform = await Platform.StartAsync("e-" + id, new()
+        {
+            ["tables"] = Tables(table),
+            ["limits"] = ask =>
+            {
+                var counts = ask.GetProperty("counts").EnumerateArray().Select(count => new
+                {
+                    key = count.GetProperty("key").GetString(), window = count.GetProperty("window").GetInt64(), previous = 0,
+                    mine = count.GetProperty("mine").GetInt64(), others = 5, counting = 2,
+                }).ToArray();
+                shared.TrySetResult(ask.Clone());
+                return Task.FromResult<object?>(new { counts });
+            },
+        });
+        await using var gateway = await GatewayHost.StartAsync(Site("e-" + id));
+        var hostname = $"shop.{id}.site.test";
+
+        await gateway.WaitForAsync(hostname, "/orders/v1/ping", HttpStatusCode.OK);
+        var ask = await shared.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.Delay(300);
+
+        Assert.Equal("site-a", ask.GetProperty("instance").GetString());
+        Assert.Equal(1, ask.GetProperty("counts")[0].GetProperty("mine").GetInt64());
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/orders/v1/ping") { Headers = { Host = hostname } };
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await gateway.Client.SendAsync(request)).StatusCode);
+    }
+}
