@@ -83,7 +83,7 @@ public sealed class SiteTests
         table["hostnames"] = new JsonArray(hostname);
         table["certificates"] = new JsonArray(new JsonObject { ["hostname"] = hostname });
         var pebble = new SiteAuthority("pebble", "https://127.0.0.1:14000/dir",
-            [File.ReadAllText("/tmp/pebble/cert.pem"), await s_pebble.GetStringAsync("https://127.0.0.1:15000/roots/0")]);
+            [File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("PEBBLE_DIR") is { Length: > 0 } dir ? dir : "/tmp/pebble", "cert.pem")), await s_pebble.GetStringAsync("https://127.0.0.1:15000/roots/0")]);
         // The account subject goes unanswered, so the gateway registers its own account.
         var platform = await Platform.StartAsync("e-" + id, new()
         {
