@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Diagnostics.Metrics;
 using System.Net;
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Builder;
@@ -10,13 +11,17 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using OpenTelemetry;
+using OpenTelemetry.Exporter;
+using OpenTelemetry.Metrics;
+using OpenTelemetry.Resources;
 
 namespace Fenvodor.Nats.Telemetry;
 
 /// <summary>
 /// A site's local OTLP/HTTP relay. It takes <c>POST /v1/{logs|metrics|traces}</c> on a loopback port, keeps each
 /// export as a file in its directory and forwards the files in order to the hub's ingest with the ingest token,
-/// deleting each once the hub accepts it, so telemetry survives an outage of the link or a restart.
+/// deleting each once the hub accepts it, so telemetry survives an outage of the link or a restart. It reports the
+/// site's resources and its own backlog the same way (meter <c>Fenvodor.Site</c>).
 /// </summary>
 /// <param name="options">The hub to forward to.</param>
 /// <param name="directory">Where exports wait until the hub takes them.</param>
@@ -29,7 +34,9 @@ public sealed class SiteCollector(SiteCollectorOptions options, string directory
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _arrived = new(0);
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private readonly Meter _meter = new("Fenvodor.Site");
     private IHost? _host;
+    private MeterProvider? _health;
     private Task _forwarding = Task.CompletedTask;
 
     /// <summary>The local address the site's exporters send to; null until started, and without a hub to forward to.</summary>
@@ -64,12 +71,16 @@ public sealed class SiteCollector(SiteCollectorOptions options, string directory
         var address = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Endpoint = new Uri(address);
         _forwarding = ForwardAsync(hub, logger, _stop.Token);
+        _health = CollectHealth(Endpoint);
         logger.LogInformation("The site's telemetry collector listens at {Endpoint} and forwards to {Hub}.", Endpoint, hub);
     }
 
     /// <summary>Stops listening and forwarding; what was not forwarded stays in the directory for the next start.</summary>
     public async ValueTask DisposeAsync()
     {
+        // The last readings are exported while the collector still listens, so they are kept with the rest.
+        _health?.Dispose();
+        _meter.Dispose();
         if (_host is not null)
         {
             await _host.StopAsync();
@@ -81,6 +92,31 @@ public sealed class SiteCollector(SiteCollectorOptions options, string directory
         _http.Dispose();
         _stop.Dispose();
     }
+
+    /// <summary>
+    /// Exports the site's resources and the collector's backlog to the collector itself, so they are forwarded like
+    /// the rest, every <c>OTEL_METRIC_EXPORT_INTERVAL</c> ms (60 s by default).
+    /// </summary>
+    private MeterProvider CollectHealth(Uri endpoint)
+    {
+        _meter.CreateObservableGauge("fenvodor.site.memory.limit", () => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes, "By",
+            "The memory the machine, or the container, makes available.");
+        _meter.CreateObservableGauge("fenvodor.site.disk.available", () => new DriveInfo(directory).AvailableFreeSpace, "By",
+            "The free space on the disk where the collector keeps its files.");
+        _meter.CreateObservableGauge("fenvodor.site.collector.backlog", () => Waiting().Count(), "{export}",
+            "The exports waiting to be forwarded to the platform.");
+        _meter.CreateObservableGauge("fenvodor.site.collector.backlog.size", () => Waiting().Sum(file => file.Exists ? file.Length : 0), "By",
+            "The size of the exports waiting to be forwarded to the platform.");
+        return Sdk.CreateMeterProviderBuilder()
+            .ConfigureResource(resource => resource.AddService("fenvodor-site-collector"))
+            .AddMeter(_meter.Name)
+            .AddOtlpExporter(exporter => (exporter.Endpoint, exporter.Protocol) = (new Uri(endpoint, "v1/metrics"), OtlpExportProtocol.HttpProtobuf))
+            .Build();
+    }
+
+    /// <summary>The exports in the directory that wait to be forwarded.</summary>
+    private IEnumerable<FileInfo> Waiting()
+        => new DirectoryInfo(directory).EnumerateFiles().Where(file => !file.Name.EndsWith(Partial, StringComparison.Ordinal));
 
     private async Task ReceiveAsync(HttpContext context)
     {

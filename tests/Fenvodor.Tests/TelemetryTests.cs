@@ -108,12 +108,16 @@ public sealed class TelemetryTests
         {
             // Program.Main starts the collector once the host is built.
             collector = gateway.App.Services.GetRequiredService<SiteIngest>().Collector;
+            // The collector reports the site's health every OTEL_METRIC_EXPORT_INTERVAL ms, read as it starts.
+            Environment.SetEnvironmentVariable("OTEL_METRIC_EXPORT_INTERVAL", "200");
             await collector.StartAsync(gateway.App.Services.GetRequiredService<ILogger<SiteCollector>>());
+            Environment.SetEnvironmentVariable("OTEL_METRIC_EXPORT_INTERVAL", null);
 
             await gateway.WaitForAsync($"{uid}.test", "/orders/v1/a", HttpStatusCode.OK);
 
             var traces = await ingest.WaitForAsync(gateway, "traces", Field("fenvodor.gateway.uid", uid));
             Assert.Contains("GET /orders/v1/{**rest}", traces);
+            Assert.Contains("fenvodor.site.disk.available", await ingest.WaitForAsync(gateway, "metrics", "fenvodor.site.disk.available"));
             Assert.All(ingest.Arrived, arrival => Assert.Equal("Bearer site-t0k", arrival.Authorization));
         }
 
