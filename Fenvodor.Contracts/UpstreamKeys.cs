@@ -13,11 +13,6 @@ public static class UpstreamKeys
     /// </summary>
     public static AsymmetricAlgorithm? SigningKeyOf(string key, string algorithm)
     {
-        if (string.IsNullOrEmpty(key) || algorithm is not { Length: 5 })
-        {
-            return null;
-        }
-
         AsymmetricAlgorithm? signing = null;
         try
         {

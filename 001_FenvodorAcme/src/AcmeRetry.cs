@@ -17,11 +17,6 @@ public static class AcmeRetry
             {
                 return at < now ? now : at > ceiling ? ceiling : at;
             }
-
-            if (current is AggregateException aggregate)
-            {
-                return aggregate.InnerExceptions.Select(inner => Named(inner, now, ceiling)).FirstOrDefault(at => at is not null);
-            }
         }
 
         return null;

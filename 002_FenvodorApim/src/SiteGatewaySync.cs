@@ -359,4 +359,4 @@ public sealed record SiteTablesRequest(string Enrolment, string Instance, ApimIn
 /// <summary>The platform's answer to <see cref="SiteTablesRequest"/>.</summary>
 /// <param name="Tables">Every table the site serves; a gateway left out is no longer served.</param>
 /// <param name="Certificates">The certificates the platform holds for the tables' hostnames.</param>
-public sealed record SiteTablesReply(RouteTable[] Tables, ServedCertificate[]? Certificates = null);
+public sealed record SiteTablesReply(RouteTable[] Tables, ServedCertificate[]? Certificates);

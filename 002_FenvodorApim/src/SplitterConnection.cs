@@ -91,8 +91,8 @@ internal sealed class SplitterConnection
     }
 
     /// <summary>
-    /// Returns null when the connection is only to be closed: an unreadable header or request, a
-    /// close from the other side, or the read timeout, which alone is logged.
+    /// Returns null when the connection is only to be closed: a close from the other side, or the
+    /// read timeout, which alone is logged.
     /// </summary>
     private async Task<ConnectionStart?> ReadStartAsync(ConnectionContext connection, IPEndPoint? peer)
     {

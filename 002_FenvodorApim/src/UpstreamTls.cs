@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using Fenvodor.Contracts;
 using Fenvodor.Contracts.Wire;
 
@@ -23,8 +22,7 @@ public sealed record UpstreamTls(string? Trusted, string? ClientCertificate)
     internal const string ClientCertificateKey = "fenvodor-tls-client-certificate";
 
     /// <summary>The settings' SHA-256, which the clients made with them are cached by.</summary>
-    public string Fingerprint => Convert.ToHexStringLower(
-        SHA256.HashData(Encoding.UTF8.GetBytes($"{Trusted}\0{ClientCertificate}")));
+    public string Fingerprint => SecretHash.Sha256Hex($"{Trusted}\0{ClientCertificate}");
 
     /// <summary>A new handler with these settings. It has no connect callback, so the upstream guard can set its own.</summary>
     public SocketsHttpHandler TokenHandler()

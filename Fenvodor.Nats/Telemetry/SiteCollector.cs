@@ -174,7 +174,7 @@ public sealed class SiteCollector(SiteCollectorOptions options, string directory
     /// <summary>Sends the buffered files oldest first; false when the hub could not take one, which is kept.</summary>
     private async Task<bool> ForwardPendingAsync(Uri hub, ILogger logger, CancellationToken stop)
     {
-        foreach (var file in Directory.EnumerateFiles(directory).Where(file => !file.EndsWith(Partial, StringComparison.Ordinal)).Order(StringComparer.Ordinal).ToList())
+        foreach (var file in Waiting().Select(file => file.FullName).Order(StringComparer.Ordinal).ToList())
         {
             try
             {
