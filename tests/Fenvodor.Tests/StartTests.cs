@@ -23,6 +23,8 @@ public sealed class StartTests
     [InlineData("--Fenvodor:Backend:Url=nats://old", "it sets Fenvodor:Backend:Url")]
     [InlineData("--Fenvodor:Apim:InstanceId=0 --Fenvodor:Apim:Entrances:0:Name=public --Fenvodor:Apim:Entrances:0:Url=ftp://x",
         "Fenvodor:Apim:InstanceId must be 1 or more|Fenvodor:Apim:Entrances:0:Url is 'ftp://x'")]
+    [InlineData("--Fenvodor:Apim:Entrances:0:Name=Public --Fenvodor:Apim:Entrances:0:Url=http://127.0.0.1:1",
+        "Fenvodor:Apim:Entrances:0:Name is 'Public', which can't name an entrance")]
     [InlineData("splitter --Fenvodor:Splitter:Address=127.0.0.1:1", "Fenvodor:Splitter:ProxyFrom has no address")]
     public async Task RefusedSettingsExitWithOneReadableText(string args, string expected)
     {

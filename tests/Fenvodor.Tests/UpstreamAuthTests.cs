@@ -99,6 +99,25 @@ public sealed class UpstreamAuthTests
         Assert.Equal(0, reached);
     }
 
+    [Fact]
+    public async Task VersionWhoseAuthenticationLacksASettingIsNotServed()
+    {
+        await using var upstream = await EchoUpstream.StartAsync();
+        await using var gateway = await GatewayHost.StartAsync();
+        var uid = "ua-" + Guid.NewGuid().ToString("N")[..8];
+        var table = Hub.Table(uid, uid + ".test", upstream.Address);
+        table["apis"]!.AsArray().Add(Hub.Api(uid, uid + ".test", upstream.Address, "stock"));
+        table["subscriptions"]![0]!["apis"]!.AsArray().Add("sales/stock");
+        Hub.Version(table)["authentication"] = new JsonObject { ["type"] = "oidc", ["parameters"] = new JsonObject { ["tokenEndpoint"] = "http://127.0.0.1:1/token", ["clientId"] = "gw-client" } };
+        await Hub.PutTableAsync(table);
+
+        // The version beside it is served, so the table was read; the one without a clientSecret is not.
+        Assert.Equal(HttpStatusCode.OK, (await gateway.WaitForAsync(uid + ".test", "/stock/v1/ping", HttpStatusCode.OK)).StatusCode);
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/orders/v1/ping") { Headers = { Host = uid + ".test" } };
+        Assert.Equal(HttpStatusCode.NotFound, (await gateway.Client.SendAsync(request)).StatusCode);
+        await Hub.DeleteAsync($"routetable.{uid}");
+    }
+
     private static Dictionary<string, string> ClientSecret(string endpoint, string secret) =>
         new() { ["tokenEndpoint"] = endpoint, ["clientId"] = "gw-client", ["clientSecret"] = secret };
 
