@@ -104,29 +104,6 @@ public sealed class SiteTests
         return new GatewayDnsChallengeReply { Seen = response.IsSuccessStatusCode };
     }
 
-    /// <summary>The certificate the entrance answers the name with, or null when the handshake is refused.</summary>
-    private static async Task<X509Certificate2?> HandshakeAsync(int port, string hostname)
-    {
-        X509Certificate2? served = null;
-        using var tcp = new TcpClient();
-        await tcp.ConnectAsync(IPAddress.Loopback, port);
-        await using var tls = new SslStream(tcp.GetStream(), false, (_, certificate, _, _) =>
-        {
-            served = certificate is null ? null : X509CertificateLoader.LoadCertificate(certificate.GetRawCertData());
-            return true;
-        });
-
-        try
-        {
-            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = hostname });
-            return served;
-        }
-        catch (Exception exception) when (exception is IOException or AuthenticationException)
-        {
-            return null;
-        }
-    }
-
     [Fact]
     public async Task TablesFromThePlatformAreServedAndSaved()
     {
@@ -180,7 +157,7 @@ public sealed class SiteTests
             for (var attempt = 0; attempt < 300 && served is null; attempt++)
             {
                 await Task.Delay(100);
-                served = await HandshakeAsync(port, hostname);
+                served = await TlsTests.HandshakeAsync(port, hostname);
             }
 
             Assert.NotNull(served);

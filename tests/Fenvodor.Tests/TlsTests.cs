@@ -102,7 +102,7 @@ public sealed class TlsTests
     }
 
     /// <summary>The certificate the entrance answers the name with, or null when the handshake is refused.</summary>
-    private static async Task<X509Certificate2?> HandshakeAsync(int port, string hostname, SslApplicationProtocol? protocol = null)
+    internal static async Task<X509Certificate2?> HandshakeAsync(int port, string hostname, SslApplicationProtocol? protocol = null)
     {
         X509Certificate2? served = null;
         using var tcp = new TcpClient();
