@@ -58,27 +58,31 @@ public static class UpstreamSettings
                     ?? Missing(values, parameters, "clientId", "oidc")
                     ?? (values.GetValueOrDefault("clientCredentialStyle") == "PrivateKeyJwt"
                         ? Missing(values, parameters, "signingKey", "oidc") ?? Assertion(values, parameters, true)
+                            ?? Signing(values["signingKey"], AlgorithmOf(values), parameters, "signingKey")
                         : Missing(values, parameters, "clientSecret", "oidc"));
 
             case "jwt-bearer":
                 if (!string.IsNullOrWhiteSpace(values.GetValueOrDefault("serviceAccount")))
                 {
+                    string key;
                     try
                     {
-                        UpstreamKeys.KeyFileOf(values["serviceAccount"]);
+                        key = UpstreamKeys.KeyFileOf(values["serviceAccount"])!.PrivateKey;
                     }
                     catch (FormatException failure)
                     {
                         return (FieldOf(parameters, "serviceAccount"), failure.Message);
                     }
 
-                    return Assertion(values, parameters, false);
+                    // A service account's key signs RS256.
+                    return Assertion(values, parameters, false) ?? Signing(key, "RS256", parameters, "serviceAccount");
                 }
 
                 return Endpoint(values, parameters)
                     ?? Missing(values, parameters, "issuer", "jwt-bearer")
                     ?? Missing(values, parameters, "signingKey", "jwt-bearer")
-                    ?? Assertion(values, parameters, true);
+                    ?? Assertion(values, parameters, true)
+                    ?? Signing(values["signingKey"], AlgorithmOf(values), parameters, "signingKey");
 
             default:
                 return (FieldOf(path, "type"), $"The upstream authentication type '{authentication.Type}' is unknown. Use header, basic, oidc or jwt-bearer.");
@@ -144,6 +148,12 @@ public static class UpstreamSettings
         return algorithm && values.GetValueOrDefault(AlgorithmKey) is { } named && !s_algorithms.Contains(named, StringComparer.Ordinal)
             ? (FieldOf(parameters, AlgorithmKey), $"The signing algorithm '{named}' is not supported. Use one of {string.Join(", ", s_algorithms)}.")
             : null;
+    }
+
+    private static (string, string)? Signing(string key, string algorithm, string parameters, string name)
+    {
+        using var signing = UpstreamKeys.SigningKeyOf(key, algorithm);
+        return signing is null ? (FieldOf(parameters, name), $"The key in the upstream authentication's {name} can't sign {algorithm}. Store a private key that can.") : null;
     }
 
     private static bool TryLifetime(string? text, out TimeSpan lifetime)

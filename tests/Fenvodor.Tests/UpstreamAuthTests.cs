@@ -106,15 +106,29 @@ public sealed class UpstreamAuthTests
         await using var gateway = await GatewayHost.StartAsync();
         var uid = "ua-" + Guid.NewGuid().ToString("N")[..8];
         var table = Hub.Table(uid, uid + ".test", upstream.Address);
-        table["apis"]!.AsArray().Add(Hub.Api(uid, uid + ".test", upstream.Address, "stock"));
-        table["subscriptions"]![0]!["apis"]!.AsArray().Add("sales/stock");
+        using var ecKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        foreach (var prefix in new[] { "stock", "keys" })
+        {
+            table["apis"]!.AsArray().Add(Hub.Api(uid, uid + ".test", upstream.Address, prefix));
+            table["subscriptions"]![0]!["apis"]!.AsArray().Add("sales/" + prefix);
+        }
+
         Hub.Version(table)["authentication"] = new JsonObject { ["type"] = "oidc", ["parameters"] = new JsonObject { ["tokenEndpoint"] = "http://127.0.0.1:1/token", ["clientId"] = "gw-client" } };
+        // An EC key can't sign RS256, the algorithm when none is named.
+        table["apis"]![2]!["versions"]![0]!["authentication"] = new JsonObject { ["type"] = "oidc", ["parameters"] = new JsonObject
+        {
+            ["tokenEndpoint"] = "http://127.0.0.1:1/token", ["clientId"] = "gw-client", ["clientCredentialStyle"] = "PrivateKeyJwt", ["signingKey"] = ecKey.ExportPkcs8PrivateKeyPem(),
+        } };
         await Hub.PutTableAsync(table);
 
-        // The version beside it is served, so the table was read; the one without a clientSecret is not.
+        // The version beside them is served, so the table was read; the one without a clientSecret and the one whose key can't sign are not.
         Assert.Equal(HttpStatusCode.OK, (await gateway.WaitForAsync(uid + ".test", "/stock/v1/ping", HttpStatusCode.OK)).StatusCode);
-        using var request = new HttpRequestMessage(HttpMethod.Get, "/orders/v1/ping") { Headers = { Host = uid + ".test" } };
-        Assert.Equal(HttpStatusCode.NotFound, (await gateway.Client.SendAsync(request)).StatusCode);
+        foreach (var path in new[] { "/orders/v1/ping", "/keys/v1/ping" })
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, path) { Headers = { Host = uid + ".test" } };
+            Assert.Equal(HttpStatusCode.NotFound, (await gateway.Client.SendAsync(request)).StatusCode);
+        }
+
         await Hub.DeleteAsync($"routetable.{uid}");
     }
 
