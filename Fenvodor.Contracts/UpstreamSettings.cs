@@ -11,13 +11,13 @@ namespace Fenvodor.Contracts;
 public static class UpstreamSettings
 {
     /// <summary>The setting holding an assertion's lifetime in seconds.</summary>
-    public const string LifetimeKey = "assertionLifetime";
+    private const string LifetimeKey = "assertionLifetime";
 
     /// <summary>The setting holding an assertion's JWT algorithm.</summary>
-    public const string AlgorithmKey = "signingAlgorithm";
+    private const string AlgorithmKey = "signingAlgorithm";
 
     /// <summary>An assertion's lifetime when the settings name none.</summary>
-    public static readonly TimeSpan DefaultLifetime = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan DefaultLifetime = TimeSpan.FromMinutes(5);
 
     private const string DefaultAlgorithm = "RS256";
 

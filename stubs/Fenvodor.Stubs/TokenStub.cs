@@ -1,6 +1,5 @@
 // Stand-in for an outside server: an OAuth 2.0 token endpoint. It replaces the authorisation server an upstream's
 // client_credentials or jwt-bearer settings name, so the gateway can fetch upstream tokens. Not part of the product.
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Http;
@@ -9,8 +8,7 @@ using Microsoft.IdentityModel.Tokens;
 
 namespace Fenvodor.Stubs;
 
-/// <summary>POST /token grants client_credentials (Basic, secret in the body, or client_assertion) and jwt-bearer;
-/// POST /revoke?token=T marks a token revoked; GET /tokens lists what was issued and revoked.</summary>
+/// <summary>POST /token grants client_credentials (Basic, secret in the body, or client_assertion) and jwt-bearer.</summary>
 internal static class TokenStub
 {
     private const string JwtBearer = "urn:ietf:params:oauth:grant-type:jwt-bearer";
@@ -21,8 +19,6 @@ internal static class TokenStub
         var clientId = Stub.Required(args, "--client-id");
         var clientSecret = Stub.Required(args, "--client-secret");
         var publicKey = Stub.Of(args, "--public-key") is { } file ? KeyOf(File.ReadAllText(file)) : null;
-        var issued = new ConcurrentDictionary<string, DateTimeOffset>();
-        var revoked = new ConcurrentDictionary<string, DateTimeOffset>();
         var handler = new JsonWebTokenHandler();
         var app = Stub.Http(args);
 
@@ -70,19 +66,9 @@ internal static class TokenStub
             }
 
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-            issued[token] = DateTimeOffset.UtcNow;
             Console.WriteLine($"  granted {token}");
             return Results.Json(new { access_token = token, expires_in = 3600, token_type = "Bearer" });
         });
-
-        app.MapPost("/revoke", (string token) =>
-        {
-            revoked[token] = DateTimeOffset.UtcNow;
-            Console.WriteLine($"revoked {token}");
-            return Results.Ok();
-        });
-
-        app.MapGet("/tokens", () => new { issued, revoked });
 
         await app.RunAsync();
         return 0;

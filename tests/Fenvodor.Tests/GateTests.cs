@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Fenvodor.Apim;
 using Fenvodor.Contracts;
-using Fenvodor.Nats;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -425,12 +424,10 @@ public sealed class GateTests
                 },
                 ["Fenvodor:Apim:Entrances:0:Name=secure", $"Fenvodor:Apim:Entrances:0:Url=https://127.0.0.1:{port}"]);
             gate._tlsPort = port;
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest($"CN={gate.Hostname}", key, HashAlgorithmName.SHA256);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(1));
+            using var certificate = TlsTests.Certificate(gate.Hostname);
             await Hub.PutAsync(gate.CertificateKey, new JsonObject
             {
-                ["hostname"] = gate.Hostname, ["chain"] = certificate.ExportCertificatePem(), ["key"] = key.ExportPkcs8PrivateKeyPem(),
+                ["hostname"] = gate.Hostname, ["chain"] = certificate.ExportCertificatePem(), ["key"] = certificate.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem(),
             });
             for (var attempt = 0; ; attempt++)
             {
@@ -453,7 +450,7 @@ public sealed class GateTests
                 configure?.Invoke(builder);
             }, home);
 
-        private string CertificateKey => "servercert." + (KeyEncoding.TryEncode(Hostname, out var key) ? key : throw new ArgumentException(Hostname));
+        private string CertificateKey => "servercert." + TlsTests.Key(Hostname);
 
         public async Task<HttpResponseMessage> SendAsync(string path, Action<HttpRequestMessage>? prepare = null, GatewayHost? via = null)
         {

@@ -1,7 +1,5 @@
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
-using NATS.Client.Core;
 using Xunit;
 
 namespace Fenvodor.Tests;
@@ -20,9 +18,7 @@ public sealed class RelayTests
         public GatewayHost Site = null!;
         public GatewayHost Gateway = null!;
         public string Hostname = null!;
-        private NatsConnection _platform = null!;
-        private CancellationTokenSource _stop = new();
-        private Task _answering = Task.CompletedTask;
+        private Platform _platform = null!;
         private string _hubUid = null!;
 
         public static async Task<Relay> StartAsync()
@@ -41,16 +37,7 @@ public sealed class RelayTests
             {
                 ["senderUid"] = relay._hubUid, ["sender"] = "shop-" + relay._hubUid, ["projectUid"] = "prj1", ["apiUid"] = "api-orders", ["version"] = "v1",
             });
-            var reply = Encoding.UTF8.GetBytes(new JsonObject { ["tables"] = new JsonArray(site) }.ToJsonString());
-            relay._platform = new NatsConnection(new NatsOpts { Url = Hub.Nats });
-            var tables = await relay._platform.SubscribeCoreAsync<byte[]>($"fenvodor.site.{enrolment}.tables", serializer: NatsRawSerializer<byte[]>.Default);
-            relay._answering = Task.Run(async () =>
-            {
-                await foreach (var ask in tables.Msgs.ReadAllAsync(relay._stop.Token))
-                {
-                    await ask.ReplyAsync(reply, serializer: NatsRawSerializer<byte[]>.Default);
-                }
-            });
+            relay._platform = await Platform.StartAsync(enrolment, new() { ["tables"] = _ => Task.FromResult<object?>(new { tables = new[] { site } }) });
             relay.Site = await GatewayHost.StartAsync([$"Fenvodor:Apim:Enrolment={enrolment}", "Fenvodor:Apim:EnrolmentName=site-a"]);
 
             var hub = Hub.Table(relay._hubUid, relay.Hostname, "http://relay.invalid/");
@@ -75,8 +62,6 @@ public sealed class RelayTests
             await Hub.DeleteAsync($"routetable.{_hubUid}");
             await Gateway.DisposeAsync();
             await Site.DisposeAsync();
-            _stop.Cancel();
-            await _answering.ContinueWith(_ => { });
             await _platform.DisposeAsync();
             await Upstream.DisposeAsync();
         }

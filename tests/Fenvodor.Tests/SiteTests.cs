@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 using Fenvodor.Apim;
 using Fenvodor.Contracts.Wire;
 using Microsoft.Extensions.DependencyInjection;
-using NATS.Client.Core;
 using Xunit;
 
 namespace Fenvodor.Tests;
@@ -24,42 +23,6 @@ public sealed class SiteTests
     {
         ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
     });
-
-    /// <summary>The platform's side of the link: each subject part answered by its function, a null answer refused.</summary>
-    private sealed class Platform : IAsyncDisposable
-    {
-        private readonly NatsConnection _nats = new(new NatsOpts { Url = Hub.Nats });
-        private readonly CancellationTokenSource _stop = new();
-        private readonly List<Task> _answering = [];
-
-        public static async Task<Platform> StartAsync(string enrolment, Dictionary<string, Func<JsonElement, Task<object?>>> parts)
-        {
-            var platform = new Platform();
-            foreach (var (part, answer) in parts)
-            {
-                var asks = await platform._nats.SubscribeCoreAsync($"fenvodor.site.{enrolment}.{part}", serializer: NatsRawSerializer<byte[]>.Default);
-                platform._answering.Add(Task.Run(async () =>
-                {
-                    await foreach (var ask in asks.Msgs.ReadAllAsync(platform._stop.Token))
-                    {
-                        var reply = await answer(JsonDocument.Parse(ask.Data).RootElement);
-                        await ask.ReplyAsync(reply is null ? [] : JsonSerializer.SerializeToUtf8Bytes(reply, JsonSerializerOptions.Web),
-                            reply is null ? new NatsHeaders { ["Fenvodor-Code"] = "refused" } : null, serializer: NatsRawSerializer<byte[]>.Default);
-                    }
-                }));
-            }
-
-            return platform;
-        }
-
-        /// <summary>Takes the link down: nothing answers the site any longer.</summary>
-        public async ValueTask DisposeAsync()
-        {
-            _stop.Cancel();
-            await Task.WhenAll(_answering).ContinueWith(_ => { });
-            await _nats.DisposeAsync();
-        }
-    }
 
     private static string Id() => Guid.NewGuid().ToString("N")[..8];
 

@@ -73,9 +73,9 @@ public sealed class TlsTests
         Assert.Null(await HandshakeAsync(port, hostname, EntranceConnection.AcmeTls));
     }
 
-    private static string Key(string hostname) => KeyEncoding.TryEncode(hostname, out var key) ? key : throw new ArgumentException(hostname);
+    internal static string Key(string hostname) => KeyEncoding.TryEncode(hostname, out var key) ? key : throw new ArgumentException(hostname);
 
-    private static X509Certificate2 Certificate(string hostname)
+    internal static X509Certificate2 Certificate(string hostname)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest($"CN={hostname}", key, HashAlgorithmName.SHA256);
