@@ -23,7 +23,7 @@ static int Usage()
         fenvodor-stubs oidc --port N --cert-dir D
         fenvodor-stubs token --port N --client-id X --client-secret Y [--public-key file.pem]
         fenvodor-stubs ingest --port N --token T [--out file]
-        fenvodor-stubs platform --enrolment E --tables DIR [--nats URL] [--directory URL] [--authority-trust pem]... [--refuse [part]] [--silent [part]]
+        fenvodor-stubs platform --enrolment E --tables DIR [--nats URL] [--directory URL] [--authority-trust pem]... [--client-authority FILE] [--refuse [part]] [--silent [part]]
         """);
     return 2;
 }

@@ -330,7 +330,7 @@ public sealed class GateTests
             Expires = DateTime.UtcNow.AddSeconds(seconds), SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256),
         });
 
-    private static X509Certificate2 Authority(string name)
+    internal static X509Certificate2 Authority(string name)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256);

@@ -3,11 +3,16 @@ using System.Net.Http.Json;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Fenvodor.Apim;
 using Fenvodor.Contracts.Wire;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -153,6 +158,55 @@ public sealed class SiteTests
             Assert.True(held["nextAttempt"]!.GetValue<DateTimeOffset>() > DateTimeOffset.UtcNow);
             Assert.False(gateway.App.Services.GetRequiredService<ServedCertificates>().Fingerprints.ContainsKey(hostname));
         }
+    }
+
+    [Fact]
+    public async Task ClientCertificateThePlatformIssuesIsShownToTheUpstream()
+    {
+        var id = Id();
+        using var authority = GateTests.Authority("client authority " + id);
+        // The upstream's own certificate, for 127.0.0.1, which the version trusts.
+        using var tlsKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var served = new CertificateRequest("CN=127.0.0.1", tlsKey, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        served.CertificateExtensions.Add(names.Build());
+        using var certificate = served.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var port = GatewayHost.FreePort();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(https =>
+        {
+            https.ServerCertificate = certificate;
+            https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
+            https.ClientCertificateValidation = (client, _, _) =>
+            {
+                using var chain = new X509Chain { ChainPolicy = { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck, CustomTrustStore = { authority } } };
+                return chain.Build(client);
+            };
+        })));
+        await using var upstream = builder.Build();
+        upstream.Run(context => context.Response.WriteAsync(context.Connection.ClientCertificate!.Subject));
+        await upstream.StartAsync();
+        var table = SiteTable(id, $"https://127.0.0.1:{port}/");
+        var version = Hub.Version(table);
+        version["connection"] = new JsonObject { ["trustEnvironmentCertificates"] = true, ["clientCertificate"] = new JsonObject { ["issued"] = true, ["name"] = "site client " + id } };
+        version["trustedCertificates"] = new JsonArray(certificate.ExportCertificatePem());
+        // The platform signs the site's request with the authority the upstream trusts.
+        await using var platform = await Platform.StartAsync("e-" + id, new()
+        {
+            ["tables"] = Tables(table),
+            ["clientcertificate.order"] = ask =>
+            {
+                var request = CertificateRequest.LoadSigningRequestPem(ask.GetProperty("request").GetString()!, HashAlgorithmName.SHA256);
+                using var issued = request.Create(authority, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(30), RandomNumberGenerator.GetBytes(8));
+                return Task.FromResult<object?>(new GatewayCertificateOrderReply { Chain = issued.ExportCertificatePem() + "\n" + authority.ExportCertificatePem() + "\n" });
+            },
+        });
+        await using var gateway = await GatewayHost.StartAsync(Site("e-" + id));
+
+        var response = await gateway.WaitForAsync($"shop.{id}.site.test", "/orders/v1/ping", HttpStatusCode.OK);
+
+        Assert.Equal("CN=site client " + id, await response.Content.ReadAsStringAsync());
     }
 
     [Fact]
