@@ -224,8 +224,10 @@ internal sealed class GuardedHandler : DelegatingHandler
         try
         {
             // The key has the same bracket-free host:port shape that Endpoint built at
-            // registration.
-            if (_proxies.ContainsKey(Endpoint(endpoint.Host, endpoint.Port)))
+            // registration. A request the proxy bypasses dials its destination directly, so a
+            // registered proxy's endpoint skips the guard only for a request sent through a proxy.
+            if (_proxies.ContainsKey(Endpoint(endpoint.Host, endpoint.Port))
+                && context.InitialRequestMessage.RequestUri is { } destination && ProxyOf(destination) is not null)
             {
                 // The destination behind the proxy was judged before the request was sent.
                 await socket.ConnectAsync(endpoint, cancellationToken);

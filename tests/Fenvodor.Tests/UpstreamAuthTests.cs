@@ -97,6 +97,14 @@ public sealed class UpstreamAuthTests
         }
 
         Assert.Equal(0, reached);
+
+        // The upstream serves as a loopback proxy for one call; a call the proxy bypasses to that same endpoint is still refused.
+        await using var gateway = await GatewayHost.StartAsync();
+        using var proxied = new HttpClient(gateway.App.Services.GetRequiredService<UpstreamGuard>().Guarded(
+            new SocketsHttpHandler { Proxy = new WebProxy(upstream.Address, BypassOnLocal: true) }, "a proxied token endpoint", null, refuseLoopback: true));
+        Assert.Equal(HttpStatusCode.OK, (await proxied.GetAsync("http://192.0.2.1/token")).StatusCode);
+        await Assert.ThrowsAsync<HttpRequestException>(() => proxied.GetAsync(upstream.Address));
+        Assert.Equal(1, reached);
     }
 
     [Fact]
