@@ -301,7 +301,7 @@ public sealed class SiteCertificateOrders
                 // The warning is checked before the update, so it carries the reason from the
                 // previous attempt.
                 WarnWhenLate(_held.GetValueOrDefault(hostname), now);
-                Update(hostname, held => held with { State = "waiting", Sentence = ex.Message, NextAttempt = null });
+                Update(hostname, held => held with { State = "waiting", Sentence = ex.Message, NextAttempt = now + s_retry });
                 _logger.LogWarning("The gateway asks again from {Next:HH:mm} UTC. {Text}", now + s_retry,
                     ex.Message);
             }

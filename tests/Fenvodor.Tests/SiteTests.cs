@@ -44,8 +44,11 @@ public sealed class SiteTests
     private static Func<JsonElement, Task<object?>> Tables(JsonObject table) =>
         _ => Task.FromResult<object?>(new { tables = new[] { table } });
 
-    /// <summary>A gateway with an https entrance on <paramref name="port"/>, whose platform names pebble for the table's one hostname.</summary>
-    private static async Task<(Platform Platform, GatewayHost Gateway)> OrderingAsync(string id, string hostname, int port)
+    /// <summary>
+    /// A gateway with an https entrance on <paramref name="port"/>, whose platform names pebble for the table's one hostname
+    /// and, unless <paramref name="recordUnwritten"/>, writes its dns-01 records.
+    /// </summary>
+    private static async Task<(Platform Platform, GatewayHost Gateway)> OrderingAsync(string id, string hostname, int port, bool recordUnwritten = false)
     {
         var table = SiteTable(id, "http://127.0.0.1:9/");
         table["hostnames"] = new JsonArray(hostname);
@@ -57,7 +60,7 @@ public sealed class SiteTests
         {
             ["tables"] = Tables(table),
             ["certificate.order"] = _ => Task.FromResult<object?>(new GatewayCertificateOrderReply { OrderAt = pebble }),
-            ["dns01.present"] = ask => TxtAsync("set-txt", ask),
+            ["dns01.present"] = ask => recordUnwritten ? Task.FromResult<object?>(new GatewayDnsChallengeReply { Seen = true }) : TxtAsync("set-txt", ask),
             ["dns01.cleanup"] = ask => TxtAsync("clear-txt", ask),
         });
         var gateway = await GatewayHost.StartAsync(Site("e-" + id, "Fenvodor:Apim:Entrances:0:Name=public", $"Fenvodor:Apim:Entrances:0:Url=https://127.0.0.1:{port}"));
@@ -134,28 +137,31 @@ public sealed class SiteTests
         }
     }
 
-    [Fact]
-    public async Task OrderTheAuthorityRefusesServesNothingAndIsTriedAgainLater()
+    [Theory]
+    // pebble refuses a wildcard that isn't the leftmost label.
+    [InlineData("bad.*", false, "failing", "wildcard")]
+    // The platform says it wrote the dns-01 record but didn't, so pebble can't prove the name.
+    [InlineData("unproved", true, "waiting", "could not prove")]
+    public async Task OrderThatFailsServesNothingAndIsTriedAgainLater(string label, bool recordUnwritten, string state, string sentence)
     {
         var id = Id();
-        // pebble refuses a wildcard that isn't the leftmost label.
-        var hostname = $"bad.*.{id}.site.test";
+        var hostname = $"{label}.{id}.site.test";
         var port = GatewayHost.FreePort();
-        var (platform, gateway) = await OrderingAsync(id, hostname, port);
+        var (platform, gateway) = await OrderingAsync(id, hostname, port, recordUnwritten);
         await using (platform)
         await using (gateway)
         {
             var file = Path.Combine(gateway.Home, "routetables");
             JsonNode? held = null;
-            for (var attempt = 0; attempt < 300 && held?["state"]?.GetValue<string>() != "failing"; attempt++)
+            for (var attempt = 0; attempt < 300 && held?["state"]?.GetValue<string>() != state; attempt++)
             {
                 await Task.Delay(100);
                 held = Directory.Exists(file) && Directory.GetFiles(file, "sitecert-*.json") is [var saved] ? JsonNode.Parse(File.ReadAllText(saved)) : null;
             }
 
-            Assert.Equal("failing", held?["state"]?.GetValue<string>());
-            Assert.Contains("wildcard", held!["sentence"]!.GetValue<string>());
-            Assert.True(held["nextAttempt"]!.GetValue<DateTimeOffset>() > DateTimeOffset.UtcNow);
+            Assert.Equal(state, held?["state"]?.GetValue<string>());
+            Assert.Contains(sentence, held!["sentence"]!.GetValue<string>());
+            Assert.True(held["nextAttempt"]?.GetValue<DateTimeOffset>() > DateTimeOffset.UtcNow);
             Assert.False(gateway.App.Services.GetRequiredService<ServedCertificates>().Fingerprints.ContainsKey(hostname));
         }
     }
