@@ -272,13 +272,14 @@ public sealed class SiteCertificateOrders
     {
         // Certificates are ordered only when some entrance serves HTTPS. Without one, nothing is
         // wanted and everything held is dropped below. Hostnames are grouped in lowercase, keeping
-        // the latest renewal request any table made.
+        // the latest renewal request any table made, and a held hostname is wanted whatever its case.
         var wanted = (_options.Value.Entrances ?? []).Any(entrance =>
                          entrance.Url.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
                          ? _served.Tables.Values.SelectMany(table => table.Certificates ?? [])
                              .Where(hostname => hostname.Fingerprint is null && Orderable(hostname.Hostname))
                              .GroupBy(hostname => hostname.Hostname.ToLowerInvariant())
-                             .ToDictionary(group => group.Key, group => group.Max(hostname => hostname.RenewalAskedAt))
+                             .ToDictionary(group => group.Key, group => group.Max(hostname => hostname.RenewalAskedAt),
+                                 StringComparer.OrdinalIgnoreCase)
                          : new Dictionary<string, DateTimeOffset?>();
         // Drop deletes the file and removes a served certificate only when it is this gateway's
         // own, so a platform certificate under the same hostname stays.

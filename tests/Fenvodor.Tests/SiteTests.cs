@@ -115,26 +115,44 @@ public sealed class SiteTests
     }
 
     [Fact]
-    public async Task CertificateTheSiteOrdersFromPebbleIsServed()
+    public async Task CertificateTheSiteOrdersFromPebbleIsServedAndKeptAcrossARestart()
     {
         var id = Id();
-        var hostname = $"tls.{id}.site.test";
+        // The table names the hostname with capitals; the saved certificate is still the one it wants.
+        var hostname = $"Tls.{id}.site.test";
         var port = GatewayHost.FreePort();
         var (platform, gateway) = await OrderingAsync(id, hostname, port);
         await using (platform)
-        await using (gateway)
         {
-            X509Certificate2? served = null;
-            for (var attempt = 0; attempt < 300 && served is null; attempt++)
+            X509Certificate2? served;
+            await using (gateway)
             {
-                await Task.Delay(100);
-                served = await TlsTests.HandshakeAsync(port, hostname);
+                served = await ServedAsync(port, hostname);
+                Assert.NotNull(served);
+                Assert.StartsWith("CN=Pebble Intermediate CA", served.Issuer);
+                Assert.Equal(hostname.ToLowerInvariant(), served.GetNameInfo(X509NameType.DnsName, false));
             }
 
-            Assert.NotNull(served);
-            Assert.StartsWith("CN=Pebble Intermediate CA", served.Issuer);
-            Assert.Equal(hostname, served.GetNameInfo(X509NameType.DnsName, false));
+            // Restarted over the same home, the gateway serves the saved certificate through its next passes.
+            await using var restarted = await GatewayHost.StartAsync(Site("e-" + id, "Fenvodor:Apim:Entrances:0:Name=public", $"Fenvodor:Apim:Entrances:0:Url=https://127.0.0.1:{port}"),
+                builder => builder.Services.Configure<SiteGatewaySyncOptions>(options => options.Interval = TimeSpan.FromMilliseconds(300)), gateway.Home);
+            Assert.NotNull(await ServedAsync(port, hostname));
+            await Task.Delay(3000);
+            Assert.Equal(served.Thumbprint, (await TlsTests.HandshakeAsync(port, hostname))?.Thumbprint);
         }
+    }
+
+    /// <summary>The certificate served for <paramref name="hostname"/> once there is one, within 30 seconds.</summary>
+    private static async Task<X509Certificate2?> ServedAsync(int port, string hostname)
+    {
+        X509Certificate2? served = null;
+        for (var attempt = 0; attempt < 300 && served is null; attempt++)
+        {
+            await Task.Delay(100);
+            served = await TlsTests.HandshakeAsync(port, hostname);
+        }
+
+        return served;
     }
 
     [Theory]
