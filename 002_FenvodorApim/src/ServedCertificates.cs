@@ -71,6 +71,7 @@ public sealed class ServedCertificates
 
             _byHostname[certificate.Hostname] = context;
             _fingerprints[certificate.Hostname] = fingerprint;
+            _read.TrySetResult();
 
             // Logged on every accepted push, even when the fingerprint is unchanged.
             ml.LogInformation("The gateway serves the certificate {Thumbprint}, valid until {NotAfter:u}, for {Hostname}.",
