@@ -459,9 +459,11 @@ public sealed class SubscriptionLimiter(
                 {
                     continue;
                 }
-            }
 
-            _counters.TryRemove(counter);
+                // Removed while the gate is held, so a call that marks the counter used can't slip in
+                // between the judgement and the removal.
+                _counters.TryRemove(counter);
+            }
         }
     }
 
