@@ -211,8 +211,8 @@ internal sealed class GuardedHandler : DelegatingHandler
     }
 
     /// <summary>
-    /// Connects to the selected endpoint: a registered proxy by its name, anything else only at the
-    /// addresses the guard allowed for it.
+    /// Connects to the selected endpoint: a registered proxy, for a request sent through a proxy, by its
+    /// name; anything else only at the addresses the guard allowed for it.
     /// </summary>
     private async ValueTask<Stream> ConnectAsync(SocketsHttpConnectionContext context, CancellationToken cancellationToken)
     {
